@@ -106,7 +106,8 @@ namespace DspHost
                     ClickLauncher();
                     break;
                 case "starmap":
-                    UIRoot.instance.uiGame.starmap.active = words[1] == "open";
+                    if (UIRoot.instance.uiGame == null) Console.WriteLine("starmap: no game UI");
+                    else UIRoot.instance.uiGame.starmap.active = words[1] == "open";
                     Frame();
                     break;
                 case "rename":
@@ -163,15 +164,15 @@ namespace DspHost
         }
 
         /// <summary>
-        /// Prints each text of the last Repaint with its position, buttons in brackets and text
-        /// fields in braces, then one line of host state.
+        /// Prints each text of the last Repaint with its position, buttons in brackets (marked when
+        /// disabled) and text fields in braces, then one line of host state.
         /// </summary>
         public void PrintScreen()
         {
             foreach (DrawnText text in EngineLoop.DrawnTexts)
             {
                 string shown = text.Text.Replace('\n', ' ');
-                if (text.Kind == DrawnKind.Button) shown = "[" + shown + "]";
+                if (text.Kind == DrawnKind.Button) shown = "[" + shown + "]" + (text.Enabled ? string.Empty : " (disabled)");
                 if (text.Kind == DrawnKind.TextField) shown = "{" + shown + "}";
                 Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0,5} {1,5}  {2}", (int)text.Screen.x, (int)text.Screen.y, shown));
             }

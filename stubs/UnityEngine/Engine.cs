@@ -19,11 +19,12 @@ namespace UnityEngine
     /// </summary>
     public struct DrawnText
     {
-        public DrawnText(Rect screen, string text, DrawnKind kind)
+        public DrawnText(Rect screen, string text, DrawnKind kind, bool enabled)
         {
             Screen = screen;
             Text = text;
             Kind = kind;
+            Enabled = enabled;
         }
 
         public Rect Screen { get; private set; }
@@ -31,6 +32,11 @@ namespace UnityEngine
         public string Text { get; private set; }
 
         public DrawnKind Kind { get; private set; }
+
+        /// <summary>
+        /// Whether GUI.enabled was set when it was drawn.
+        /// </summary>
+        public bool Enabled { get; private set; }
     }
 
     public static class EngineLoop

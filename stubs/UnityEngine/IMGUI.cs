@@ -473,6 +473,11 @@ namespace UnityEngine
                 {
                     window.Function(window.Id);
                 }
+                catch (Exception ex)
+                {
+                    // Unity logs an exception from a window function and goes on.
+                    Console.WriteLine("Exception in window " + window.Id + ": " + ex);
+                }
                 finally
                 {
                     Pop();
@@ -537,7 +542,7 @@ namespace UnityEngine
             if (string.IsNullOrEmpty(text) && kind != DrawnKind.TextField) return;
             Rect visible = Intersect(ToScreen(position), currentClip.Area);
             if (visible.width < 1f || visible.height < 1f) return;
-            EngineLoop.DrawnTexts.Add(new DrawnText(visible, text, kind));
+            EngineLoop.DrawnTexts.Add(new DrawnText(visible, text, kind, enabled));
         }
 
         private static Rect ToScreen(Rect position)
