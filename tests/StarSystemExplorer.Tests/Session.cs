@@ -85,11 +85,16 @@ namespace StarSystemExplorer.Tests
         }
 
         /// <summary>
-        /// Clicks just inside the top left corner of the first text shown as given.
+        /// Clicks 20 px right of and 6 px below the top left corner of the first text shown as given,
+        /// clear of the column dividers.
         /// </summary>
-        public Screen Click(string text, int right = 4, int down = 6)
+        public Screen Click(string text, int right = 20, int down = 6)
         {
-            Screen.Item item = Show().Find(text);
+            return Click(Show().Find(text), right, down);
+        }
+
+        public Screen Click(Screen.Item item, int right = 20, int down = 6)
+        {
             Run(string.Format(CultureInfo.InvariantCulture, "click {0} {1}", item.X + right, item.Y + down));
             return Show();
         }
@@ -136,6 +141,11 @@ namespace StarSystemExplorer.Tests
         public bool Has(string text)
         {
             return Items.Any(i => i.Text == text);
+        }
+
+        public List<Item> FindAll(string text)
+        {
+            return Items.Where(i => i.Text == text).ToList();
         }
 
         public Item Find(string text)
