@@ -23,7 +23,6 @@ namespace DspHost
         private const float FrameSeconds = 0.1f;
         private readonly List<GameObject> pluginObjects = new List<GameObject>();
         private MonoBehaviour plugin;
-        private Vector2 mouse;
         private string scriptFolder = Directory.GetCurrentDirectory();
 
         /// <summary>
@@ -52,6 +51,11 @@ namespace DspHost
             Chainloader.PluginInfos["com.quavavex.starsystemexplorer"] = new PluginInfo { Metadata = new BepInPlugin("com.quavavex.starsystemexplorer", "Star System Explorer", "3.0.1"), Instance = explorer };
             plugin = explorer;
         }
+
+        /// <summary>
+        /// Where the mouse is, in GUI coordinates; the next frame's input and events use it.
+        /// </summary>
+        public Vector2 Mouse { get; set; }
 
         /// <summary>
         /// Runs a script: one command a line, # starts a comment. Relative galaxy paths in it are
@@ -106,8 +110,7 @@ namespace DspHost
                     ClickLauncher();
                     break;
                 case "starmap":
-                    if (UIRoot.instance.uiGame == null) Console.WriteLine("starmap: no game UI");
-                    else UIRoot.instance.uiGame.starmap.active = words[1] == "open";
+                    UIRoot.instance.uiGame.starmap.active = words[1] == "open";
                     Frame();
                     break;
                 case "rename":
@@ -141,7 +144,7 @@ namespace DspHost
         {
             EngineLoop.BeginFrame(FrameSeconds);
             GameMain.gameTime += FrameSeconds;
-            EngineLoop.SetInput(mouse, leftHeld, leftPressed, keyDown);
+            EngineLoop.SetInput(Mouse, leftHeld, leftPressed, keyDown);
             plugin.SendMessage("Update");
             VFInput.UpdateGameStates();
             EngineLoop.SendGUIEvent(plugin, MouseEvent(EventType.Layout));
@@ -195,18 +198,13 @@ namespace DspHost
                 blocker = (canvas.activeSelf ? "active" : "hidden") + string.Format(CultureInfo.InvariantCulture, " at {0},{1} {2}x{3}", (int)left, (int)top, (int)rect.sizeDelta.x, (int)rect.sizeDelta.y);
             }
 
-            string orbits = "-";
-            string launcher = "no";
             UIGame game = UIRoot.instance.uiGame;
-            if (game != null)
-            {
-                Renderer[] renderers = game.starmap.GetComponentsInChildren<Renderer>(true);
-                Renderer[] disks = renderers.Where(r => r is MeshRenderer && r.gameObject.name.StartsWith("orbit disk", StringComparison.Ordinal)).ToArray();
-                Renderer[] lines = renderers.Where(r => r is LineRenderer).ToArray();
-                orbits = disks.Count(r => r.enabled) + "/" + disks.Length + " lines " + lines.Count(r => r.enabled) + "/" + lines.Length;
-                Button[] buttons = game.lowGroup.GetComponentsInChildren<Button>(true);
-                if (buttons.Length > 0) launcher = buttons[0].gameObject.activeSelf ? "shown" : "hidden";
-            }
+            Renderer[] renderers = game.starmap.GetComponentsInChildren<Renderer>(true);
+            Renderer[] disks = renderers.Where(r => r is MeshRenderer && r.gameObject.name.StartsWith("orbit disk", StringComparison.Ordinal)).ToArray();
+            Renderer[] lines = renderers.Where(r => r is LineRenderer).ToArray();
+            string orbits = disks.Count(r => r.enabled) + "/" + disks.Length + " lines " + lines.Count(r => r.enabled) + "/" + lines.Length;
+            Button[] buttons = game.lowGroup.GetComponentsInChildren<Button>(true);
+            string launcher = buttons.Length == 0 ? "no" : (buttons[0].gameObject.activeSelf ? "shown" : "hidden");
 
             string indicator = GameMain.mainPlayer == null ? "-" : GameMain.mainPlayer.navigation.indicatorAstroId.ToString(CultureInfo.InvariantCulture);
             return "state | onGUI " + VFInput.onGUI + " onGUIOperate " + VFInput.onGUIOperate + " inScrollView " + VFInput.inScrollView
@@ -230,9 +228,10 @@ namespace DspHost
         }
 
         /// <summary>
-        /// "game": a running game with a player, a game menu, a low UI group and a star map that
-        /// holds a planet, an orbit disk and an orbit line per planet. "preview": the Galaxy Select
-        /// screen shows the galaxy and no game runs. "menu": the menu demo alone.
+        /// The game UI (game menu, low UI group and a star map holding a planet, an orbit disk and
+        /// an orbit line per planet) exists in every context; its menu is active only in a game.
+        /// "game": a running game with a player. "preview": the Galaxy Select screen shows the
+        /// galaxy and no game runs. "menu": the menu demo alone.
         /// </summary>
         private static void BuildGame(GalaxyFile file)
         {
@@ -258,17 +257,18 @@ namespace DspHost
                 GameMain.data = new GameData { galaxy = file.Galaxy };
                 GameMain.mainPlayer = new Player { uPosition = file.Player };
                 GameMain.localPlanet = file.LocalPlanetId > 0 ? FindPlanet(file.LocalPlanetId) : null;
-                UIStarmap starmap = new GameObject("Starmap").AddComponent<UIStarmap>();
-                foreach (PlanetData planet in file.Galaxy.stars.SelectMany(s => s.planets))
-                {
-                    new GameObject("planet " + planet.id).AddComponent<MeshRenderer>().transform.SetParent(starmap.transform, false);
-                    new GameObject("orbit disk " + planet.id).AddComponent<MeshRenderer>().transform.SetParent(starmap.transform, false);
-                    new GameObject("orbit line " + planet.id).AddComponent<LineRenderer>().transform.SetParent(starmap.transform, false);
-                }
-                UIGameMenu menu = new GameObject("Game Menu").AddComponent<UIGameMenu>();
-                menu.active = true;
-                UIRoot.instance.uiGame = new UIGame { starmap = starmap, gameMenu = menu, lowGroup = new GameObject("Low Group").transform };
             }
+
+            UIStarmap starmap = new GameObject("Starmap").AddComponent<UIStarmap>();
+            foreach (PlanetData planet in file.Galaxy.stars.SelectMany(s => s.planets))
+            {
+                new GameObject("planet " + planet.id).AddComponent<MeshRenderer>().transform.SetParent(starmap.transform, false);
+                new GameObject("orbit disk " + planet.id).AddComponent<MeshRenderer>().transform.SetParent(starmap.transform, false);
+                new GameObject("orbit line " + planet.id).AddComponent<LineRenderer>().transform.SetParent(starmap.transform, false);
+            }
+            UIGameMenu menu = new GameObject("Game Menu").AddComponent<UIGameMenu>();
+            menu.active = file.Context == "game";
+            UIRoot.instance.uiGame = new UIGame { starmap = starmap, gameMenu = menu, lowGroup = new GameObject("Low Group").transform };
         }
 
         private static PlanetData FindPlanet(int id)
@@ -289,7 +289,7 @@ namespace DspHost
         /// </summary>
         private void ClickLauncher()
         {
-            Button button = UIRoot.instance.uiGame == null ? null : UIRoot.instance.uiGame.lowGroup.GetComponentsInChildren<Button>(false).FirstOrDefault();
+            Button button = UIRoot.instance.uiGame.lowGroup.GetComponentsInChildren<Button>(false).FirstOrDefault();
             if (button == null) Console.WriteLine("launcher: no button to click");
             else button.onClick.Invoke();
             Frame();
@@ -297,15 +297,15 @@ namespace DspHost
 
         private void Drag(float x1, float y1, float x2, float y2)
         {
-            mouse = new Vector2(x1, y1);
+            Mouse = new Vector2(x1, y1);
             Frame(MouseEvent(EventType.MouseDown), true, true, KeyCode.None);
             const int steps = 4;
             for (int i = 1; i <= steps; i++)
             {
-                Vector2 previous = mouse;
-                mouse = new Vector2(x1 + (x2 - x1) * i / steps, y1 + (y2 - y1) * i / steps);
+                Vector2 previous = Mouse;
+                Mouse = new Vector2(x1 + (x2 - x1) * i / steps, y1 + (y2 - y1) * i / steps);
                 UnityEngine.Event drag = MouseEvent(EventType.MouseDrag);
-                drag.delta = mouse - previous;
+                drag.delta = Mouse - previous;
                 Frame(drag, true, false, KeyCode.None);
             }
             Frame(MouseEvent(EventType.MouseUp), false, false, KeyCode.None);
@@ -313,12 +313,12 @@ namespace DspHost
 
         private void MoveMouse(string[] words, int index)
         {
-            mouse = new Vector2(Number(words[index]), Number(words[index + 1]));
+            Mouse = new Vector2(Number(words[index]), Number(words[index + 1]));
         }
 
         private UnityEngine.Event MouseEvent(EventType type)
         {
-            return new UnityEngine.Event { type = type, mousePosition = mouse };
+            return new UnityEngine.Event { type = type, mousePosition = Mouse };
         }
 
         private static float Number(string text)
