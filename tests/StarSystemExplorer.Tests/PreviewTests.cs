@@ -66,12 +66,17 @@ namespace StarSystemExplorer.Tests
             other["seed"] = 77;
             other["birthStarId"] = 2;
             File.WriteAllText("other.json", other.ToJsonString());
-            session.Open().Run("galaxy other.json");
+            session.Click(session.Open().Show().FindAll("[Scan]")[1]);
+            session.Run("galaxy other.json");
             session.Host.PrintScreen();
             Screen screen = new Screen(session.Run());
             Assert.True(screen.Has("2 cached rows  |  2 star systems"));
             Assert.True(screen.Has("PREVIEW | Galactic Scale | Seed 77 | Birth: Star 02"));
             Assert.Equal(new[] { "Star 01-1", "Star 02-1" }, screen.Column("[Planet]"));
+
+            // The old galaxy's pending scan was dropped with it, so its completion is not reported.
+            session.Run("wait 1");
+            Assert.True(session.Show().Has("PREVIEW | Galactic Scale | Seed 77 | Birth: Star 02"));
         }
     }
 }
