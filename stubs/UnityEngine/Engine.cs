@@ -65,7 +65,6 @@ namespace UnityEngine
         public static void BeginFrame(float seconds)
         {
             Time.frameCount++;
-            Time.deltaTime = seconds;
             Time.realtimeSinceStartupAsDouble += seconds;
         }
 

@@ -103,21 +103,6 @@ namespace UnityEngine
             get { return active; }
         }
 
-        /// <summary>
-        /// True when this object and all its parents are active.
-        /// </summary>
-        public bool activeInHierarchy
-        {
-            get
-            {
-                for (Transform t = transform; t != null; t = t.parent)
-                {
-                    if (!t.gameObject.active) return false;
-                }
-                return true;
-            }
-        }
-
         public void SetActive(bool value)
         {
             active = value;
@@ -255,16 +240,6 @@ namespace UnityEngine
         internal readonly List<Transform> Children = new List<Transform>();
 
         public Transform parent { get; private set; }
-
-        public int childCount
-        {
-            get { return Children.Count; }
-        }
-
-        public Transform GetChild(int index)
-        {
-            return Children[index];
-        }
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
@@ -434,11 +409,6 @@ namespace UnityEngine
             Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            return pixels[y * width + x];
-        }
-
         /// <summary>
         /// Uploads to the GPU in Unity; there is no GPU here.
         /// </summary>
@@ -491,8 +461,6 @@ namespace UnityEngine
         public static int frameCount { get; internal set; }
 
         public static double realtimeSinceStartupAsDouble { get; internal set; }
-
-        public static float deltaTime { get; internal set; }
     }
 
     /// <summary>
