@@ -1,4 +1,6 @@
+using System.Linq;
 using System.Text.Json.Nodes;
+using UnityEngine;
 using Xunit;
 
 namespace StarSystemExplorer.Tests
@@ -34,6 +36,17 @@ namespace StarSystemExplorer.Tests
         }
 
         [Fact]
+        public void LauncherHidesWithGameMenuAndGoesWhenGameEnds()
+        {
+            using Session session = new Session(Session.Sample());
+            session.Run("wait 0.1");
+            UIRoot.instance.uiGame.gameMenu.active = false;
+            Assert.Contains("launcher hidden", session.Show().State);
+            GameMain.instance = null;
+            Assert.Contains("launcher no", session.Show().State);
+        }
+
+        [Fact]
         public void OpenStarMapHidesOrbitDisksKeepsLinesAndClosingRestores()
         {
             using Session session = new Session(Session.Sample());
@@ -50,6 +63,20 @@ namespace StarSystemExplorer.Tests
             using Session session = new Session(Session.Sample(), "[Star Map]\nHideOrbitDiskHaze = false\n");
             session.Run("starmap open");
             Assert.Contains("orbit disks 4/4 lines 4/4", session.Show().State);
+        }
+
+        [Fact]
+        public void OrbitFilterHidesDisksAddedLaterAndRestoresOnlyWhatItHid()
+        {
+            using Session session = new Session(Session.Sample());
+            UIStarmap starmap = UIRoot.instance.uiGame.starmap;
+            starmap.GetComponentsInChildren<MeshRenderer>(true).First(r => r.gameObject.name == "orbit disk 101").enabled = false;
+            session.Run("starmap open");
+            new GameObject("orbit disk 999").AddComponent<MeshRenderer>().transform.SetParent(starmap.transform, false);
+            Assert.Contains("orbit disks 0/5 lines 4/4", session.Show().State);
+
+            session.Run("starmap close");
+            Assert.Contains("orbit disks 4/5 lines 4/4", session.Show().State);
         }
     }
 }
