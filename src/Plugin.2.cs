@@ -1364,6 +1364,12 @@ namespace StarSystemExplorer
                 float actionWidth = currentContext == ExplorerContext.InGame ? 178f : 88f;
                 float[] minimums = GetManualColumnMinimumWidths(actionWidth);
                 float[] maximums = GetManualColumnMaximumWidths(actionWidth);
+                if (navMode == 2)
+                {
+                    SwapFirstTwo(minimums);
+                    SwapFirstTwo(maximums);
+                }
+
                 float delta = e.mousePosition.x - columnResizeStartMouseX;
                 float assigned = Mathf.Clamp(columnResizeStartLeftWidth + delta, minimums[divider], maximums[divider]);
 
@@ -2091,8 +2097,9 @@ namespace StarSystemExplorer
             object amounts = GetMember(planet, "veinAmounts");
             object groups = GetMember(planet, "runtimeVeinGroups", "veinGroups");
 
-            AccumulateVeinArray(amounts, counts, false);
             AccumulateVeinGroups(groups, counts);
+            if (counts.Count == 0)
+                AccumulateVeinArray(amounts, counts, false);
 
             List<string> parts = new List<string>(18);
 
@@ -2955,9 +2962,7 @@ namespace StarSystemExplorer
             if (value <= 0)
                 return "-";
 
-            // Values below 2 are treated as fractions and shown as percentages.
-            if (value < 2.0f)
-                value *= 100f;
+            value *= 100f;
 
             return value.ToString("0.##", CultureInfo.InvariantCulture) + "%";
         }

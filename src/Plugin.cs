@@ -1521,6 +1521,11 @@ namespace StarSystemExplorer
                 float actionWidth = currentContext == ExplorerContext.InGame ? 178f : 88f;
                 float[] minWidths = GetManualColumnMinimumWidths(actionWidth);
                 float[] maxWidths = GetManualColumnMaximumWidths(actionWidth);
+                if (navMode == 2)
+                {
+                    SwapFirstTwo(minWidths);
+                    SwapFirstTwo(maxWidths);
+                }
                 // Example: a divider pressed at x 500 on a 300 px column and dragged to x 560
                 // gives 360 px, clamped to that column's manual range.
                 float delta = columnEvent.mousePosition.x - columnResizeStartMouseX;
@@ -2343,8 +2348,8 @@ namespace StarSystemExplorer
         }
 
         /// <summary>
-        /// Totals vein amounts by type from the veinAmounts array and from the vein group
-        /// collection into one dictionary; both sources add to the same totals. It lists types in
+        /// Totals vein amounts by type from the vein group collection, or from the veinAmounts
+        /// array when the groups give none; both describe the same veins. It lists types in
         /// ResourceNames order and appends gases. An empty list gives None, which callers use to
         /// set HasResources.
         /// </summary>
@@ -2353,8 +2358,8 @@ namespace StarSystemExplorer
             Dictionary<int, double> counts = new Dictionary<int, double>();
             object vein = GetMember(planet, "veinAmounts");
             object groups = GetMember(planet, "runtimeVeinGroups", "veinGroups");
-            AccumulateVeinArray(vein, counts, false);
             AccumulateVeinGroups(groups, counts);
+            if (counts.Count == 0) AccumulateVeinArray(vein, counts, false);
 
             List<string> resources = new List<string>(18);
             for (int i = 0; i < ResourceVeinTypes.Length; i++)
@@ -3219,14 +3224,13 @@ namespace StarSystemExplorer
         }
 
         /// <summary>
-        /// Values below 2 are treated as fractions and scaled by 100; larger values are shown as
-        /// given. Example: 0.85 gives 85%, 1.5 gives 150% and 2.5 gives 2.5%; 0 or less gives a
-        /// dash.
+        /// Values are fractions and scaled by 100. Example: 0.85 gives 85%, 1.5 gives 150% and 2.5
+        /// gives 250%; 0 or less gives a dash.
         /// </summary>
         private static string FormatPercent(float value)
         {
             if (value <= 0) return "-";
-            if (value < 2f) value *= 100f;
+            value *= 100f;
             return value.ToString("0.##", CultureInfo.InvariantCulture) + "%";
         }
 
@@ -3695,7 +3699,7 @@ namespace StarSystemExplorer
         /// <summary>
         /// Returns the anomaly text for a row. Star rows get an empty string and rows outside the
         /// game get a fixed note; otherwise the optional plugin's static summary method is called
-        /// with the planet id. The method is looked up once: a missing plugin gives Not installed,
+        /// with the planet id. The method is looked up once a galaxy: a missing plugin gives Not installed,
         /// while a missing method or a failed call gives Unavailable until the galaxy changes.
         /// </summary>
         private string ReadPlanetAnomaly(Row row)
@@ -3758,6 +3762,7 @@ namespace StarSystemExplorer
                 anomalyContext = currentContext;
                 anomalyCursor = 0;
                 nextAnomalyRefresh = 0;
+                anomalyProviderChecked = false;
                 anomalyProviderFailed = false;
                 anomalyChangesPending = false;
             }

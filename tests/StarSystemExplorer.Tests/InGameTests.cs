@@ -46,7 +46,7 @@ namespace StarSystemExplorer.Tests
             Assert.Equal(new[] { "Iron: 120K  |  Copper: 4K", "Coal: 35K" }, before.Column("[Resources]").Take(2));
 
             Screen after = session.Click(before.FindAll("[Rescan]")[1]);
-            Assert.Equal(new[] { "Iron: 130K  |  Copper: 4K", "Silicon: 5K  |  Coal: 35K" }, after.Column("[Resources]").Take(2));
+            Assert.Equal(new[] { "Iron: 110K  |  Copper: 4K", "Coal: 35K" }, after.Column("[Resources]").Take(2));
             Assert.True(after.Has("Rescanned planet: Alpha I"));
 
             Assert.True(session.Click(after.FindAll("[Rescan]")[0]).Has("Rescanned system: Alpha (2 planets)"));

@@ -45,7 +45,7 @@ namespace StarSystemExplorer.Tests
             Assert.True(screen.Has("[v  Gamma   (1)]"));
             Assert.Equal(new[] { "Ocean", "Gas", "Volcanic", "Ice", "WhiteDwarf" }, screen.Column("[Type]"));
             Assert.Equal(new[] { "Water", "None", "Magma Pool", "Fire Ice" }, screen.Column("[Ocean]"));
-            Assert.Equal(new[] { "90%", "70%", "180%", "30%", "40%" }, screen.Column("[Solar]"));
+            Assert.Equal(new[] { "90%", "70%", "250%", "30%", "40%" }, screen.Column("[Solar]"));
             Assert.Equal(new[] { "120%", "-", "40%", "90%" }, screen.Column("[Wind]"));
             Assert.Equal(new[] { "0 AU", "5.14 AU", "4.99 ly", "5 ly", "10.01 ly" }, screen.Column("[Distance]"));
             Assert.Equal(
