@@ -3699,8 +3699,9 @@ namespace StarSystemExplorer
         /// <summary>
         /// Returns the anomaly text for a row. Star rows get an empty string and rows outside the
         /// game get a fixed note; otherwise the optional plugin's static summary method is called
-        /// with the planet id. The method is looked up once a galaxy: a missing plugin gives Not installed,
-        /// while a missing method or a failed call gives Unavailable until the galaxy changes.
+        /// with the planet id. The method is looked up once a galaxy: a missing plugin gives Not
+        /// installed, while a missing method or a failed call gives Unavailable until the galaxy
+        /// changes.
         /// </summary>
         private string ReadPlanetAnomaly(Row row)
         {
