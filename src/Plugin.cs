@@ -269,9 +269,9 @@ namespace StarSystemExplorer
         private void Awake()
         {
             Instance = this;
-            // 1757.5 by 997.5 is the 1850 by 1050 design size scaled by 0.95; CenterRect then
-            // clamps it to the screen.
-            windowRect = CenterRect(1757.5f, 997.5f);
+            // The design size scaled by InitialWindowScale; CenterRect then clamps it to the
+            // screen.
+            windowRect = CenterRect(DesignWidth * InitialWindowScale, DesignHeight * InitialWindowScale);
             InstallDspInputGuard();
             EnsureInputBlocker();
             Logger.LogInfo("Star System Explorer 3.0.0 loaded. Explorer supports live-game and Galaxy Select preview data while preserving the DSPCalculator-style input blockers.");
