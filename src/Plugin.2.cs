@@ -1978,8 +1978,8 @@ namespace StarSystemExplorer
 
             try
             {
-                object p1 = GetMemberStatic(star, "position");
-                object p2 = GetMemberStatic(birthStar, "position");
+                object p1 = GetMemberUncached(star, "position");
+                object p2 = GetMemberUncached(birthStar, "position");
                 if (p1 != null && p2 != null)
                 {
                     double dx = GetDouble(p1, "x") - GetDouble(p2, "x");
@@ -1988,8 +1988,8 @@ namespace StarSystemExplorer
                     return (float)Math.Sqrt(dx * dx + dy * dy + dz * dz);
                 }
 
-                object u1 = GetMemberStatic(star, "uPosition");
-                object u2 = GetMemberStatic(birthStar, "uPosition");
+                object u1 = GetMemberUncached(star, "uPosition");
+                object u2 = GetMemberUncached(birthStar, "uPosition");
                 if (u1 != null && u2 != null)
                 {
                     double dx = GetDouble(u1, "x") - GetDouble(u2, "x");
@@ -2863,11 +2863,11 @@ namespace StarSystemExplorer
 
         private static string GetString(object target, params string[] names)
         {
-            object value = GetMemberStatic(target, names);
+            object value = GetMemberUncached(target, names);
             return value == null ? null : Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
-        private static object GetMemberStatic(object target, params string[] names)
+        private static object GetMemberUncached(object target, params string[] names)
         {
             if (target == null)
                 return null;
@@ -2895,7 +2895,7 @@ namespace StarSystemExplorer
 
         private static bool GetBool(object target, params string[] names)
         {
-            object value = GetMemberStatic(target, names);
+            object value = GetMemberUncached(target, names);
             if (value == null)
                 return false;
 
@@ -2905,7 +2905,7 @@ namespace StarSystemExplorer
 
         private static int GetInt(object target, params string[] names)
         {
-            object value = GetMemberStatic(target, names);
+            object value = GetMemberUncached(target, names);
             if (value == null)
                 return 0;
 
@@ -2915,7 +2915,7 @@ namespace StarSystemExplorer
 
         private static float GetFloat(object target, params string[] names)
         {
-            object value = GetMemberStatic(target, names);
+            object value = GetMemberUncached(target, names);
             if (value == null)
                 return 0f;
 
@@ -2925,7 +2925,7 @@ namespace StarSystemExplorer
 
         private static double GetDouble(object target, params string[] names)
         {
-            object value = GetMemberStatic(target, names);
+            object value = GetMemberUncached(target, names);
             if (value == null)
                 return 0d;
 
@@ -2935,7 +2935,7 @@ namespace StarSystemExplorer
 
         private static string EnumOrString(object target, params string[] names)
         {
-            object value = GetMemberStatic(target, names);
+            object value = GetMemberUncached(target, names);
             return value == null ? null : value.ToString();
         }
 
@@ -3098,7 +3098,7 @@ namespace StarSystemExplorer
 
             // Star names are the keys used by collapsed groups and the star
             // filter. Preserve both when a generator or save mutation renames them.
-            string[] starNames = { "displayName", "name" };
+            string[] nameMembers = { "displayName", "name" };
             Dictionary<object, string> starRenames = null;
             Dictionary<object, string> updatedStarNames = null;
             bool changed = false;
@@ -3106,7 +3106,7 @@ namespace StarSystemExplorer
             {
                 Row row = allStarRows[i];
                 if (row == null || row.StarObject == null) continue;
-                string current = ReadCurrentExplorerName(row.StarObject, "Star", starNames);
+                string current = ReadCurrentExplorerName(row.StarObject, "Star", nameMembers);
                 if (string.Equals(row.StarSystem, current, StringComparison.Ordinal)) continue;
                 if (starRenames == null)
                 {
@@ -3161,7 +3161,7 @@ namespace StarSystemExplorer
                     changed = true;
                 }
                 if (row.PlanetObject == null) continue;
-                string planetName = ReadCurrentExplorerName(row.PlanetObject, "Planet", starNames);
+                string planetName = ReadCurrentExplorerName(row.PlanetObject, "Planet", nameMembers);
                 if (!string.Equals(row.Planet, planetName, StringComparison.Ordinal))
                 {
                     row.Planet = planetName;

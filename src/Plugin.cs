@@ -2227,8 +2227,8 @@ namespace StarSystemExplorer
 
             try
             {
-                object p = GetMemberStatic(star, "position");
-                object b = GetMemberStatic(birthStar, "position");
+                object p = GetMemberUncached(star, "position");
+                object b = GetMemberUncached(birthStar, "position");
                 if (p != null && b != null)
                 {
                     double dx = GetDouble(p, "x") - GetDouble(b, "x");
@@ -2237,8 +2237,8 @@ namespace StarSystemExplorer
                     return (float)Math.Sqrt(dx * dx + dy * dy + dz * dz);
                 }
 
-                p = GetMemberStatic(star, "uPosition");
-                b = GetMemberStatic(birthStar, "uPosition");
+                p = GetMemberUncached(star, "uPosition");
+                b = GetMemberUncached(birthStar, "uPosition");
                 if (p != null && b != null)
                 {
                     double dx = GetDouble(p, "x") - GetDouble(b, "x");
@@ -3131,7 +3131,7 @@ namespace StarSystemExplorer
 
         private static string GetString(object target, params string[] names)
         {
-            object value = GetMemberStatic(target, names);
+            object value = GetMemberUncached(target, names);
             return value == null ? null : Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
@@ -3140,7 +3140,7 @@ namespace StarSystemExplorer
         /// prefers a field over a property of the same name and, like GetMember, stops at the first
         /// member that exists.
         /// </summary>
-        private static object GetMemberStatic(object target, params string[] names)
+        private static object GetMemberUncached(object target, params string[] names)
         {
             if (target == null) return null;
             Type type = target.GetType();
@@ -3166,28 +3166,28 @@ namespace StarSystemExplorer
         /// </summary>
         private static bool GetBool(object target, params string[] names)
         {
-            object value = GetMemberStatic(target, names);
+            object value = GetMemberUncached(target, names);
             if (value == null) return false;
             try { return Convert.ToBoolean(value, CultureInfo.InvariantCulture); } catch { return false; }
         }
 
         private static int GetInt(object target, params string[] names)
         {
-            object value = GetMemberStatic(target, names);
+            object value = GetMemberUncached(target, names);
             if (value == null) return 0;
             try { return Convert.ToInt32(value, CultureInfo.InvariantCulture); } catch { return 0; }
         }
 
         private static float GetFloat(object target, params string[] names)
         {
-            object value = GetMemberStatic(target, names);
+            object value = GetMemberUncached(target, names);
             if (value == null) return 0f;
             try { return Convert.ToSingle(value, CultureInfo.InvariantCulture); } catch { return 0f; }
         }
 
         private static double GetDouble(object target, params string[] names)
         {
-            object value = GetMemberStatic(target, names);
+            object value = GetMemberUncached(target, names);
             if (value == null) return 0;
             try { return Convert.ToDouble(value, CultureInfo.InvariantCulture); } catch { return 0; }
         }
@@ -3198,7 +3198,7 @@ namespace StarSystemExplorer
         /// </summary>
         private static string EnumOrString(object target, params string[] names)
         {
-            object value = GetMemberStatic(target, names);
+            object value = GetMemberUncached(target, names);
             if (value == null) return null;
             return value.ToString();
         }
@@ -3604,7 +3604,7 @@ namespace StarSystemExplorer
         private void RefreshCachedNames()
         {
             if (!cacheBuilt || building) return;
-            string[] revertibleNameMembers = new string[] { "displayName", "name" };
+            string[] nameMembers = new string[] { "displayName", "name" };
             Dictionary<object, string> starMapping = null;
             Dictionary<object, string> starNewNames = null;
             bool changed = false;
@@ -3613,7 +3613,7 @@ namespace StarSystemExplorer
             {
                 Row row = allStarRows[i];
                 if (row == null || row.StarObject == null) continue;
-                string current = ReadCurrentExplorerName(row.StarObject, "Star", revertibleNameMembers);
+                string current = ReadCurrentExplorerName(row.StarObject, "Star", nameMembers);
                 if (string.Equals(row.StarSystem, current, StringComparison.Ordinal)) continue;
                 if (starMapping == null)
                 {
@@ -3670,7 +3670,7 @@ namespace StarSystemExplorer
                 }
                 if (row.PlanetObject != null)
                 {
-                    string current = ReadCurrentExplorerName(row.PlanetObject, "Planet", revertibleNameMembers);
+                    string current = ReadCurrentExplorerName(row.PlanetObject, "Planet", nameMembers);
                     if (!string.Equals(row.Planet, current, StringComparison.Ordinal))
                     {
                         row.Planet = current;
