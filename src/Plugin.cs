@@ -1145,7 +1145,6 @@ namespace StarSystemExplorer
             Rect vp = new Rect(area.x, area.y + rh, area.width, area.height - rh);
             scroll = GUI.BeginScrollView(vp, scroll, new Rect(0, 0, tw, cachedTableContentHeight));
 
-            int maxVisibleRows = MaxVirtualizedRowsPerFrame;
             int drawn = 0;
             // Example: with scroll 1000 and a 600 px viewport, items overlapping 926 to 1674 are
             // drawn.
@@ -1180,7 +1179,7 @@ namespace StarSystemExplorer
                 }
 
                 // Drawing stops after 48 data rows, whatever the viewport height.
-                if (drawn >= maxVisibleRows)
+                if (drawn >= MaxVirtualizedRowsPerFrame)
                 {
                     break;
                 }
@@ -1712,31 +1711,29 @@ namespace StarSystemExplorer
         /// </summary>
         private void DrawModernRowAtY(Row row, string[] resourceLines, ref float y, float rowHeight, int index, float[] widths, float totalWidth)
         {
-            float desired = rowHeight;
-            float h = Mathf.Max(1f, desired - 4f);
+            float h = Mathf.Max(1f, rowHeight - 4f);
             if ((index & 1) == 1) GUI.DrawTexture(new Rect(0, y, totalWidth, h), panelAltTexture);
 
-            float dataY = y;
             float x = 0;
             if (navMode == 2)
             {
-                DrawCell(new Rect(x, dataY, widths[0], h), row.Planet); x += widths[0];
-                DrawCell(new Rect(x, dataY, widths[1], h), row.StarSystem); x += widths[1];
+                DrawCell(new Rect(x, y, widths[0], h), row.Planet); x += widths[0];
+                DrawCell(new Rect(x, y, widths[1], h), row.StarSystem); x += widths[1];
             }
             else
             {
-                DrawCell(new Rect(x, dataY, widths[0], h), row.StarSystem); x += widths[0];
-                DrawCell(new Rect(x, dataY, widths[1], h), row.Planet); x += widths[1];
+                DrawCell(new Rect(x, y, widths[0], h), row.StarSystem); x += widths[0];
+                DrawCell(new Rect(x, y, widths[1], h), row.Planet); x += widths[1];
             }
-            DrawCell(new Rect(x, dataY, widths[2], h), row.Type); x += widths[2];
-            DrawCell(new Rect(x, dataY, widths[3], h), row.Ocean); x += widths[3];
-            DrawCell(new Rect(x, dataY, widths[4], h), row.Solar); x += widths[4];
-            DrawCell(new Rect(x, dataY, widths[5], h), row.Wind); x += widths[5];
-            DrawCell(new Rect(x, dataY, widths[6], h), row.Distance); x += widths[6];
-            DrawResourceCell(new Rect(x, dataY, widths[7], h), resourceLines); x += widths[7];
+            DrawCell(new Rect(x, y, widths[2], h), row.Type); x += widths[2];
+            DrawCell(new Rect(x, y, widths[3], h), row.Ocean); x += widths[3];
+            DrawCell(new Rect(x, y, widths[4], h), row.Solar); x += widths[4];
+            DrawCell(new Rect(x, y, widths[5], h), row.Wind); x += widths[5];
+            DrawCell(new Rect(x, y, widths[6], h), row.Distance); x += widths[6];
+            DrawResourceCell(new Rect(x, y, widths[7], h), resourceLines); x += widths[7];
 
-            float actionY = dataY + Mathf.Max(3f, (h - 23f) * 0.5f);
-            GUI.Label(new Rect(x, dataY, widths[8], h), row.Anomaly ?? string.Empty, AnomalyStyle());
+            float actionY = y + Mathf.Max(3f, (h - 23f) * 0.5f);
+            GUI.Label(new Rect(x, y, widths[8], h), row.Anomaly ?? string.Empty, AnomalyStyle());
             x += widths[8];
             Rect actionArea = new Rect(x + 5, actionY, widths[9] - 10, 23);
             if (currentContext == ExplorerContext.Preview)
@@ -3817,7 +3814,7 @@ namespace StarSystemExplorer
                 .Replace("Spiniform Stalagmite Crystal", "Stalagmite Crystal");
         }
         #endregion
-        #region DSP-style UI and work-lifecycle pass
+        #region Window toggle, star map and launcher
         /// <summary>
         /// Shows or hides the window. Showing it clamps the window to the current screen and brings
         /// the cache, names and distances up to date before the first frame is drawn.
@@ -3979,7 +3976,7 @@ namespace StarSystemExplorer
         private static VectorLF3 PlanetPosition(PlanetData planet, double time)
         {
             VectorLF3 position;
-            UnityEngine.Quaternion rotation;
+            Quaternion rotation;
             planet.PredictUPose(time, out position, out rotation);
             return position;
         }
